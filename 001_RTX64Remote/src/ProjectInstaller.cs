@@ -1,0 +1,13 @@
+using System.ComponentModel;
+using System.Configuration.Install;
+using System.ServiceProcess;
+
+namespace RTX64Remote {
+  [RunInstaller(true)]
+  public partial class ProjectInstaller :
+    Installer {
+    public ProjectInstaller() {
+      InitializeComponent();
+    }
+  }
+}

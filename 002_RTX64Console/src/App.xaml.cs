@@ -1,0 +1,9 @@
+using System.Windows;
+
+namespace RTX64Console
+{
+    public partial class App : Application
+    {
+
+    }
+}
