@@ -62,10 +62,24 @@ namespace RTX64Remote.Tests {
     }
 
     [Fact]
-    public void DisabledStartBuildsNoHost() {
+    public void DisabledStartBuildsNoHostAndHasNoUriToUpdate() {
       Registry.SetValue(Key, "RemoteDebuggerEnable", 0);
       service.CallOnStart();
       Assert.Null(service.serviceHost);
+
+      service.CallOnCustomCommand(CommandUpdateUri);
+      Assert.Equal("", UriInUse);
+    }
+
+    // Here the framework's WS-Discovery makes Open fail (see README).
+    [Fact]
+    public void HostThatFailsToOpenIsAbortedAndFreesThePort() {
+      var port = (Int32)Registry.GetValue(Key, "RemoteDebuggerPort", null);
+      service.CallOnStart();
+      Assert.Equal(CommunicationState.Closed, service.serviceHost.State);
+      var listener = new TcpListener(IPAddress.Any, port);
+      listener.Start();
+      listener.Stop();
     }
 
     [Fact]

@@ -26,6 +26,7 @@ namespace RTX64Remote {
     public ServiceHost serviceHost = null;
     public Uri baseAddress;
     private Boolean LogEnable = false;
+    private TextWriterTraceListener LogListener = null;
     private const String Rtx64KeyPath = "Software\\RennoLix\\RTX64";
     private const String RemoteDebuggerPortVal = "RemoteDebuggerPort";
     private const String RemoteDebuggerNameVal = "RemoteDebuggerName";
@@ -205,8 +206,10 @@ namespace RTX64Remote {
         if (GetRegValue("LogRTX64Remote") != null) {
           Trace.AutoFlush = true;
           String path = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-          Trace.Listeners.Add(
-            new TextWriterTraceListener(path + "\\RTX64RemoteLog.txt"));
+          if (LogListener == null) {
+            LogListener = new TextWriterTraceListener(path + "\\RTX64RemoteLog.txt");
+            Trace.Listeners.Add(LogListener);
+          }
           LogEnable = true;
           LogMsg("Logging Enable");
         }
@@ -270,13 +273,13 @@ namespace RTX64Remote {
         address = "127.0.0.1";
       }
 
+      StopListener();
       if (IsPortInUse(Int32.Parse(port))) {
         var msg = "Remote debugger port number " + port + " in use";
         SetRegValue(RemoteDebuggerUriInUseVal, msg);
         return;
       }
 
-      StopListener();
       baseAddress = new Uri(
         String.Format("http://{0}:{1}/Rtx64Srv/Rtx64Dbg/{2}/", address, port, System.Guid.NewGuid().ToString())
       );
@@ -332,12 +335,14 @@ namespace RTX64Remote {
         LogMsg("Published Uri at " + baseAddress.ToString());
         SendToMessageBus("Start listening at \n" + RemoteDebuggerHostUriInUse, (Int32)MessageIcon.Information);
       } catch (CommunicationException cex) {
+        serviceHost.Abort();
         String msg = "Start listening Communication Exception";
         LogMsg(msg);
         SendToMessageBus(msg, (Int32)MessageIcon.Information);
         SetRegValue(RemoteDebuggerUriInUseVal, cex.Message);
         LogMsg(cex.Message);
       } catch (Exception ex) {
+        serviceHost.Abort();
         LogMsg("General Exception in start listening");
         LogMsg(ex.Message);
       }
@@ -382,7 +387,9 @@ namespace RTX64Remote {
           StopListener();
           break;
         case (int)ServiceCustomCommands.CommandUpdateUri: // Update URI returned when publshing
-          SetRegValue(RemoteDebuggerUriInUseVal, baseAddress.ToString());
+          if (baseAddress != null) {
+            SetRegValue(RemoteDebuggerUriInUseVal, baseAddress.ToString());
+          }
           break;
         case (int)ServiceCustomCommands.CommandEnableLog: // Enable Traceing
           LogInit();
