@@ -351,8 +351,8 @@ namespace RTX64Console
 
                         if (TextHasChanged)
                         {
-                            TaskUpdatingGui = Task.Run(() => MainTextbox.BeginInvoke(textDelegate));
                             TextHasChanged = false;
+                            TaskUpdatingGui = Task.Run(() => MainTextbox.BeginInvoke(textDelegate));
                         }
                     }
                     //these never end until breakLoop or a fatal error is encountered
@@ -406,9 +406,14 @@ namespace RTX64Console
                             int bytesReadThisCall = stream.Read(buffer, bytesRead, 24 - bytesRead);
                             bytesRead += bytesReadThisCall;
                             
+                            // Zero bytes: the server has closed the connection
                             if (bytesReadThisCall == 0)
-                                Thread.Sleep(100);
+                                break;
                         }
+
+                        if (bytesRead < 24)
+                            break;
+
                         BinaryReader reader = new BinaryReader(new MemoryStream(buffer));
 
 
@@ -441,8 +446,15 @@ namespace RTX64Console
 
                             while (readPosition < deserialized.PayloadSize)
                             {
-                                readPosition += stream.Read(payloadBuffer, readPosition, (int)deserialized.PayloadSize - readPosition);
+                                int bytesReadThisCall = stream.Read(payloadBuffer, readPosition, (int)deserialized.PayloadSize - readPosition);
+                                readPosition += bytesReadThisCall;
+
+                                if (bytesReadThisCall == 0)
+                                    break;
                             }
+
+                            if (readPosition < deserialized.PayloadSize)
+                                break;
 
                             deserialized.Payload = BytesToPayload(payloadBuffer, deserialized.PacketType, out result);
 
@@ -462,56 +474,60 @@ namespace RTX64Console
                                 // Desired behavior: In a multi-module app, to have console owned by same process as
                                 // subsystem receive all console output, in order
 
-                                this._textoutputLock.WaitOne();
-
-                                try
+                                // The text box belongs to the UI thread
+                                Dispatcher.Invoke(() =>
                                 {
-                                    string txtBuffer = deserialized.Payload.processOutputPayload.processOutput;
+                                    this._textoutputLock.WaitOne();
 
-                                    txtBuffer = txtBuffer.Replace("\r\n", "\n").Replace("\n", Environment.NewLine);
-
-                                    textToAppend += txtBuffer;
-
-                                    CountOfLines = (ulong)MainTextbox.Lines.Length + (ulong)textToAppend.Count(x => x == '\n');
-
-                                    if (CountOfLines >= maxLinesToDisplay + 100)
+                                    try
                                     {
-                                        ulong num = 0;
-                                        int pos = 0;
-                                        foreach (char item in MainTextbox.Text)
+                                        string txtBuffer = deserialized.Payload.processOutputPayload.processOutput;
+
+                                        txtBuffer = txtBuffer.Replace("\r\n", "\n").Replace("\n", Environment.NewLine);
+
+                                        textToAppend += txtBuffer;
+
+                                        CountOfLines = (ulong)MainTextbox.Lines.Length + (ulong)textToAppend.Count(x => x == '\n');
+
+                                        if (CountOfLines >= maxLinesToDisplay + 100)
                                         {
-                                            if (item == '\n')
+                                            ulong num = 0;
+                                            int pos = 0;
+                                            foreach (char item in MainTextbox.Text)
                                             {
-                                                ++num;
+                                                if (item == '\n')
+                                                {
+                                                    ++num;
+                                                }
+
+                                                if (num == CountOfLines - maxLinesToDisplay)
+                                                {
+                                                    break;
+                                                }
+
+                                                ++pos;
                                             }
 
-                                            if (num == CountOfLines - maxLinesToDisplay)
+                                            if (pos > 0 && pos < MainTextbox.Text.Length)
                                             {
-                                                break;
+                                                MainTextbox.SuspendLayout();
+                                                MainTextbox.Select(0, pos + 1);
+                                                MainTextbox.SelectedText = "";
+                                                MainTextbox.SelectionStart = MainTextbox.Text.Length;
+                                                MainTextbox.SelectionLength = 0;
+                                                MainTextbox.ScrollToCaret();
+                                                MainTextbox.ResumeLayout();
+                                                CountOfLines = maxLinesToDisplay;
                                             }
-
-                                            ++pos;
                                         }
 
-                                        if (pos > 0 && pos < MainTextbox.Text.Length)
-                                        {
-                                            MainTextbox.SuspendLayout();
-                                            MainTextbox.Select(0, pos + 1);
-                                            MainTextbox.SelectedText = "";
-                                            MainTextbox.SelectionStart = MainTextbox.Text.Length;
-                                            MainTextbox.SelectionLength = 0;
-                                            MainTextbox.ScrollToCaret();
-                                            MainTextbox.ResumeLayout();
-                                            CountOfLines = maxLinesToDisplay;
-                                        }
+                                        TextHasChanged = true;
                                     }
-
-                                    TextHasChanged = true;
-                                }
-                                finally
-                                {
-                                    _textoutputLock.ReleaseMutex();
-                                }
+                                    finally
+                                    {
+                                        _textoutputLock.ReleaseMutex();
+                                    }
+                                });
                                 break;
 
                             case PacketType.ProcessTerminated:
@@ -547,11 +563,12 @@ namespace RTX64Console
             finally
             {
                 breakLoop = true;
-                await taskQuerying;
+                if (taskQuerying.Status != TaskStatus.Created)
+                    await taskQuerying;
             }
 
-            stream.Dispose();
-            client.Close();
+            stream?.Dispose();
+            client?.Close();
         }
 
         private void FontComboBox_DropDownClosed(object sender, EventArgs e)
@@ -657,7 +674,15 @@ namespace RTX64Console
 
             if (saveFileDialog.ShowDialog() == true)
             { 
-                File.WriteAllText(saveFileDialog.FileName, MainTextbox.Text);
+                try
+                {
+                    File.WriteAllText(saveFileDialog.FileName, MainTextbox.Text);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(ex.Message);
+                    return;
+                }
 
                 var savedFileInfo = new FileInfo(saveFileDialog.FileName);
                 if (string.Compare(defaultLogFolder, savedFileInfo.Directory.FullName, StringComparison.CurrentCultureIgnoreCase) != 0)

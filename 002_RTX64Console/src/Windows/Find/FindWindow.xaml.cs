@@ -41,8 +41,7 @@ namespace RTX64Console.Windows.Find
             IsClosed = false;
             Topmost = true;
             InitializeComponent();
-            // This handler is removed only through Cancel, including Alt+Esc; OnClosed removes
-            // only the TextChanged handler.
+            // OnClosed removes both handlers, however the window is closed.
             ClearTextEventHandler.ClearTextEvent += handleClearTextEvent;
             _parent.MainTextbox.TextChanged += MainTextbox_TextChanged;
         }
@@ -59,9 +58,9 @@ namespace RTX64Console.Windows.Find
             {
                 _lastKnownPosition = _parent.MainTextbox.Text.IndexOf(FindTextBox.Text, stringComparisonType);
                 /* If it IS found now that we look for it again */
-                if (_lastKnownPosition != -1)
+                if (_lastKnownPosition != -1 && !string.IsNullOrWhiteSpace(FindTextBox.Text))
                 {
-                    _lastKnownPosition = 0;
+                    _parent.MainTextbox.Select(_lastKnownPosition, FindTextBox.Text.Length);
                     FindTextBox.Focus();
                     FindTextBox.Background = White;
                     FindButton_CanExecute = true;
@@ -87,6 +86,7 @@ namespace RTX64Console.Windows.Find
         {
             base.OnClosed(e);
             _parent.MainTextbox.TextChanged -= MainTextbox_TextChanged;
+            ClearTextEventHandler.ClearTextEvent -= handleClearTextEvent;
             IsClosed = true;
         }
 
@@ -133,7 +133,8 @@ namespace RTX64Console.Windows.Find
             // If the selection already equals the find text under the current comparison, keep the
             // current position. Otherwise typing or toggling case would jump back to the first
             // occurrence.
-            if (string.Compare(_parent.MainTextbox.SelectedText, findString, stringComparisonType) == 0)
+            if (!string.IsNullOrWhiteSpace(findString) &&
+                string.Compare(_parent.MainTextbox.SelectedText, findString, stringComparisonType) == 0)
             {
                 return;
             }
@@ -205,7 +206,8 @@ namespace RTX64Console.Windows.Find
                 else
                 {
                     // The message box shows before wrapping. If the text no longer contains the
-                    // search string, nothing is selected and the position stays -1.
+                    // search string, nothing is selected, the position stays -1 and Find Next is
+                    // disabled until the text appears again.
                     if (ReverseSearchCheckBox.IsChecked == true)
                     {
                         MessageBox.Show(
@@ -234,6 +236,10 @@ namespace RTX64Console.Windows.Find
                             _parent.MainTextbox.Select(_lastKnownPosition, currentText.Length);
                             _parent.MainTextbox.ScrollToCaret();
                         }
+                    }
+                    if (_lastKnownPosition == -1)
+                    {
+                        FindButton_CanExecute = false;
                     }
                 }
                 _parent.Focus();
@@ -296,7 +302,6 @@ namespace RTX64Console.Windows.Find
         /// <param name="e"></param>
         private void CancelButton_Click(object sender, RoutedEventArgs e)
         {
-            ClearTextEventHandler.ClearTextEvent -= handleClearTextEvent;
             Close();
         }
 
@@ -310,7 +315,7 @@ namespace RTX64Console.Windows.Find
             // The cleared text invalidates the old index, so Find Next is disabled until a new
             // match is found.
             FindButton_CanExecute = false;
-            _lastKnownPosition = 0;
+            _lastKnownPosition = -1;
         }
 
         /// <summary>
