@@ -7,7 +7,7 @@ namespace RTX64Console {
         /// <summary>
         /// Does nothing when no handler is subscribed, avoiding a null invocation.
         /// </summary>
-        public static void RaiseMyCustomEvent(object sender, EventArgs args) {
+        public static void RaiseClearTextEvent(object sender, EventArgs args) {
             if (ClearTextEvent != null) {
                 ClearTextEvent(sender, args);
             }

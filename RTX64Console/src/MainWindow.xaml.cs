@@ -10,7 +10,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
-using preForms = System.Windows.Forms;
+using Forms = System.Windows.Forms;
 using Drawing = System.Drawing;
 using RTX64Console.Windows.Find;
 using Microsoft.Win32;
@@ -43,7 +43,7 @@ namespace RTX64Console
 
         Mutex _textoutputLock = new Mutex();
 
-        private const uint SystemConsoleFakePID = unchecked((uint)-65538);
+        private const uint SystemConsoleFakePID = 0xFFFEFFFE;
 
         // Used as a cookie to determine if this is was rtss.exe rather than something else 
         private readonly string consoleCmdCookie = "56a279e9253c453512c1a56c582123eb2aee5072";
@@ -168,7 +168,7 @@ namespace RTX64Console
                 CountOfLines = 0;
                 TextHasChanged = true;
 
-                ClearTextEventHandler.RaiseMyCustomEvent(this, new ClearTextEventArgs(this));
+                ClearTextEventHandler.RaiseClearTextEvent(this, new ClearTextEventArgs(this));
             }
             finally
             {
@@ -705,12 +705,12 @@ namespace RTX64Console
             ActivateFindWindow();
         }
 
-        private void MainTextbox_MouseDown(object sender, preForms.MouseEventArgs e)
+        private void MainTextbox_MouseDown(object sender, Forms.MouseEventArgs e)
         {
             IsUserMouseDown = true;
         }
 
-        private void MainTextbox_MouseUp(object sender, preForms.MouseEventArgs e)
+        private void MainTextbox_MouseUp(object sender, Forms.MouseEventArgs e)
         {
             IsUserMouseDown = false;
         }
@@ -720,7 +720,7 @@ namespace RTX64Console
             if (MainTextbox != null)
             {
                 this.MainTextbox.WordWrap = true;
-                this.MainTextbox.ScrollBars = preForms.ScrollBars.Vertical;
+                this.MainTextbox.ScrollBars = Forms.ScrollBars.Vertical;
             }
         }
 
@@ -729,7 +729,7 @@ namespace RTX64Console
             if (MainTextbox != null)
             {
                 this.MainTextbox.WordWrap = false;
-                this.MainTextbox.ScrollBars = preForms.ScrollBars.Both;
+                this.MainTextbox.ScrollBars = Forms.ScrollBars.Both;
             }
         }
     }

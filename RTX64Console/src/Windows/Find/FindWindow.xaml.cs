@@ -19,8 +19,7 @@ namespace RTX64Console.Windows.Find
 
         private readonly SolidColorBrush PastelRed = new SolidColorBrush(
             Color.FromArgb(250, 250, 160, 160));
-        private readonly SolidColorBrush White = new SolidColorBrush(
-            Color.FromArgb(255, 255, 255, 255));
+        private readonly SolidColorBrush White = new SolidColorBrush(Colors.White);
 
         /// <summary>
         /// Starts case-insensitive to match the unchecked Match case box. The checkbox handlers
