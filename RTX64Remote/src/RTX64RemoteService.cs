@@ -194,8 +194,7 @@ namespace RTX64Remote {
         if (res != null) {
           Registry.SetValue("HKEY_LOCAL_MACHINE\\" + Rtx64KeyPath, RegVal, RegData, RegistryValueKind.String);
         }
-      }  catch (Exception ex) {
-        _ = ex.Message;
+      } catch (Exception) {
       }
     }
 
@@ -310,7 +309,7 @@ namespace RTX64Remote {
         }
 
         // A single endpoint can handle all configured methods
-        var se = serviceHost.AddServiceEndpoint(typeof(RtRemoteDebug.IRtService), debugBinding, string.Empty);
+        serviceHost.AddServiceEndpoint(typeof(RtRemoteDebug.IRtService), debugBinding, string.Empty);
 
         // Here we enable WS Discovery Connection so WSDL Client type can find us if
         // the networking is open between them
